@@ -47,7 +47,9 @@ namespace WebPublisherServer.Tests
             {
                 while (listener.IsListening)
                 {
-                    HttpListenerContext context = listener.GetContext();
+                    // GetContext can lose the request that follows HttpListener's own 401 challenge;
+                    // waiting on GetContextAsync does not.
+                    HttpListenerContext context = listener.GetContextAsync().Result;
                     using (StreamReader sr = new StreamReader(context.Request.InputStream, Encoding.UTF8))
                     {
                         handler(context, sr.ReadToEnd());

@@ -42,7 +42,9 @@ namespace EchoServer
             Console.WriteLine("Listening on " + args[0]);
             while (true)
             {
-                HttpListenerContext context = listener.GetContext();
+                // GetContext can lose the request that follows HttpListener's own 401 challenge;
+                // waiting on GetContextAsync does not.
+                HttpListenerContext context = listener.GetContextAsync().Result;
                 string body;
                 using (StreamReader sr = new StreamReader(context.Request.InputStream, Encoding.UTF8))
                 {
