@@ -157,8 +157,7 @@ namespace WebPublisherServer
             using (Stream RequestStream = postRequest.GetRequestStream())
             {
                 //Encode 
-                System.Text.UTF8Encoding Encoder = new System.Text.UTF8Encoding();
-                byte[] Tmpbuf = Encoder.GetBytes(postdata);
+                byte[] Tmpbuf = Encoding.UTF8.GetBytes(postdata);
                 RequestStream.Write(Tmpbuf, 0, Tmpbuf.Length);
             }
 
