@@ -16,7 +16,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
-using WebPublisherServer;
 using Xunit;
 
 namespace WebPublisherServer.Tests
